@@ -44,7 +44,7 @@ namespace ElveLio
         private static bool _resolvedReported;
         private static int _revealReports;
         private static int _restoreReports;
-        private static Type _inputFieldType;
+        private static readonly Type[] _inputFieldTypes = new Type[InputFieldTypeNames.Length];
 
         internal static bool IsDisplayAccess
         {
@@ -800,8 +800,8 @@ namespace ElveLio
         /// </summary>
         private static bool BelongsToInputField(object instance)
         {
-            Type type = global::ElveLio.TextTranslator.ResolveInputFieldType();
-            if (type == null)
+            Type[] types = global::ElveLio.TextTranslator.ResolveInputFieldTypes();
+            if (Array.TrueForAll(types, (Type type) => type == null))
             {
                 return false;
             }
@@ -811,9 +811,12 @@ namespace ElveLio
             while (obj != null)
             {
                 global::ElveLio.TextTranslator.HierarchyAccessors hierarchyAccessors2 = global::ElveLio.TextTranslator.AccessorsFor(obj.GetType());
-                if (global::ElveLio.TextTranslator.FindComponentOn(obj, hierarchyAccessors2, type) != null)
+                foreach (Type type in types)
                 {
-                    return true;
+                    if (type != null && global::ElveLio.TextTranslator.FindComponentOn(obj, hierarchyAccessors2, type) != null)
+                    {
+                        return true;
+                    }
                 }
 
                 obj = hierarchyAccessors2.Parent?.GetValue(obj, null);
@@ -911,26 +914,21 @@ namespace ElveLio
         }
 
         /// <summary>
-        /// Caches only a found type; while none is loaded the search runs again on each call.
+        /// Resolves every input field type, since a game may load both kinds; caches only a found
+        /// type, and a type not yet loaded is searched again on each call.
         /// </summary>
-        private static Type ResolveInputFieldType()
+        private static Type[] ResolveInputFieldTypes()
         {
-            if (global::ElveLio.TextTranslator._inputFieldType != null)
-            {
-                return global::ElveLio.TextTranslator._inputFieldType;
-            }
-
             string[] inputFieldTypeNames = global::ElveLio.TextTranslator.InputFieldTypeNames;
-            foreach (string assemblyQualifiedName in inputFieldTypeNames)
+            for (int i = 0; i < inputFieldTypeNames.Length; i++)
             {
-                global::ElveLio.TextTranslator._inputFieldType = global::ElveLio.TextTranslator.FindLoadedType(assemblyQualifiedName);
-                if (global::ElveLio.TextTranslator._inputFieldType != null)
+                if (global::ElveLio.TextTranslator._inputFieldTypes[i] == null)
                 {
-                    return global::ElveLio.TextTranslator._inputFieldType;
+                    global::ElveLio.TextTranslator._inputFieldTypes[i] = global::ElveLio.TextTranslator.FindLoadedType(inputFieldTypeNames[i]);
                 }
             }
 
-            return null;
+            return global::ElveLio.TextTranslator._inputFieldTypes;
         }
 
         private sealed class HierarchyAccessors

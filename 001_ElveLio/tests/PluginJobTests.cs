@@ -93,11 +93,17 @@ namespace ElveLio.Tests
             var field = new GameObject("InputField").AddComponent<InputField>();
             Text typed = NewText();
             typed.transform.parent = field.transform;
+            // A game may load both kinds of input field.
+            var tmpField = new GameObject("TMP_InputField").AddComponent<TMP_InputField>();
+            Text typedInTmp = NewText();
+            typedInTmp.transform.parent = tmpField.transform;
 
             typed.text = "Start Game";
+            typedInTmp.text = "Start Game";
             RunFor(600);
 
             Assert.Equal("Start Game", Shown(typed));
+            Assert.Equal("Start Game", Shown(typedInTmp));
         }
 
         [Fact]

@@ -778,7 +778,7 @@ namespace ElveLio
             return null;
         }
 
-        private static Type _inputFieldType;
+        private static readonly Type[] _inputFieldTypes = new Type[InputFieldTypeNames.Length];
 
         // 从文本组件向上爬祖先，看任一层是否挂着 InputField（UGUI 与 TMP 两种）。
         internal static bool IsInputFieldText(object instance)
@@ -806,8 +806,8 @@ namespace ElveLio
 
         private static bool BelongsToInputField(object instance)
         {
-            var inputType = ResolveInputFieldType();
-            if (inputType == null)
+            var inputTypes = ResolveInputFieldTypes();
+            if (Array.TrueForAll(inputTypes, inputType => inputType == null))
             {
                 return false;
             }
@@ -819,9 +819,12 @@ namespace ElveLio
             while (transform != null)
             {
                 var transformAccessors = AccessorsFor(transform.GetType());
-                if (FindComponentOn(transform, transformAccessors, inputType) != null)
+                foreach (var inputType in inputTypes)
                 {
-                    return true;
+                    if (inputType != null && FindComponentOn(transform, transformAccessors, inputType) != null)
+                    {
+                        return true;
+                    }
                 }
 
                 transform = transformAccessors.Parent?.GetValue(transform, null);
@@ -949,25 +952,20 @@ namespace ElveLio
             return fallback;
         }
 
-        private static Type ResolveInputFieldType()
+        // A game may load both kinds, so each is resolved and checked.
+        private static Type[] ResolveInputFieldTypes()
         {
-            if (_inputFieldType != null)
+            for (var i = 0; i < InputFieldTypeNames.Length; i++)
             {
-                return _inputFieldType;
-            }
-
-            foreach (var typeName in InputFieldTypeNames)
-            {
-                // FindLoadedType is used here, so the field type stays unresolved until an
-                // assembly defining it is loaded; each call retries until it succeeds.
-                _inputFieldType = FindLoadedType(typeName);
-                if (_inputFieldType != null)
+                // FindLoadedType is used here, so a field type stays unresolved until an
+                // assembly defining it is loaded; each call retries those still missing.
+                if (_inputFieldTypes[i] == null)
                 {
-                    return _inputFieldType;
+                    _inputFieldTypes[i] = FindLoadedType(InputFieldTypeNames[i]);
                 }
             }
 
-            return null;
+            return _inputFieldTypes;
         }
 
         // FindObjectsOfType 失败时退回 Resources.FindObjectsOfTypeAll。

@@ -272,4 +272,8 @@ namespace TMPro
     public class TextMeshProUGUI : TMP_Text
     {
     }
+
+    public class TMP_InputField : UnityEngine.MonoBehaviour
+    {
+    }
 }
