@@ -16,9 +16,10 @@ namespace ElveLio
         private static readonly Regex Markup = new Regex(@"\{[^{}]*\}|\[[^\[\]]*\]|%%|%(?:\([^()]*\))?[#0\-+ ]*[0-9]*(?:\.[0-9]+)?[hlL]?[diouxXeEfFgGcrsa%]|%", RegexOptions.CultureInvariant);
         /// <summary>
         /// Existing marker tokens match first so they pass through unchanged; a number may carry
-        /// separators and a trailing ASCII or full-width percent sign, e.g. "-1,250.5%".
+        /// separators and a trailing ASCII or full-width percent sign, e.g. "-1,250.5%". A sign
+        /// right after a digit joins two numbers, as in "10-20", and is not part of the second.
         /// </summary>
-        private static readonly Regex Numbers = new Regex(@"__OBMEREX_[A-Z]+_[0-9]+__|[-+]?[0-9]+(?:[,.][0-9]+)*(?:[%％])?", RegexOptions.CultureInvariant);
+        private static readonly Regex Numbers = new Regex(@"__OBMEREX_[A-Z]+_[0-9]+__|(?:(?<![0-9])[-+])?[0-9]+(?:[,.][0-9]+)*(?:[%％])?", RegexOptions.CultureInvariant);
         /// <summary>
         /// Lets a number directly after a marker token still count as standalone, since the token
         /// ends in underscores that IsWord would otherwise treat as a word character.

@@ -780,11 +780,12 @@ internal static class FontOverride
         }
 
         PrepareExtendableAsset(asset, log);
-        // The one-character bake is a test that the face in the file loads. It does not check that
-        // the glyph was actually added.
-        if (!BakeCharacters(asset, bytes, collectionIndex, CjkProbe.ToString(), log))
+        // Needs both a successful bake and the probe in the character lookup, because
+        // BakeCharacters also returns true when it added nothing.
+        if (!BakeCharacters(asset, bytes, collectionIndex, CjkProbe.ToString(), log)
+            || !HasBakedCharacter(asset, CjkProbe))
         {
-            log?.LogWarning("ElveLio CJK font: failed to load face from '" + fontPath + "'");
+            log?.LogWarning("ElveLio CJK font: font file '" + fontPath + "' has no loadable CJK glyph");
             return null;
         }
 
@@ -1261,6 +1262,9 @@ internal static class FontOverride
                 // and a glyph that still fails is skipped.
                 if (!added && allowMultiAtlas && TryCreateNextAtlas(asset, ref atlasTextures, ref atlasIndex, out object? nextAtlas, freeRects, usedRects, log))
                 {
+                    // The full page may hold glyphs packed in this call, so it is uploaded before
+                    // the bake moves on.
+                    ApplyTexture(atlas);
                     atlas = nextAtlas;
                     arguments = new object?[] { glyphIndex, padding, renderModeArg, freeRects, usedRects, renderMode, atlas, null };
                     try
@@ -1302,9 +1306,9 @@ internal static class FontOverride
 
             if (addedCount > 0)
             {
-                // Only the last atlas used is uploaded. The material gets page 0, because TMP
-                // reads glyphs on later pages from the atlas array through the glyph's atlas
-                // index.
+                // The last atlas used is uploaded here; a page filled earlier in this call was
+                // uploaded when the bake moved on. The material gets page 0, because TMP reads
+                // glyphs on later pages from the atlas array through the glyph's atlas index.
                 ApplyTexture(atlas);
                 object renderTexture = atlasTextures.Length > 0 ? atlasTextures.GetValue(0)! : atlas;
                 EnsureMaterialTexture(asset, renderTexture);

@@ -46,7 +46,14 @@ namespace ElveLio
                 if (string.Equals(text, observation.Text, StringComparison.Ordinal))
                 {
                     if (complete && !string.IsNullOrEmpty(text))
+                    {
                         observation.Published = text;
+                        if (remember)
+                        {
+                            if (_confirmed.Count >= 4096) _confirmed.Clear();
+                            _confirmed.Add(text);
+                        }
+                    }
                     return observation.Published;
                 }
 

@@ -21,10 +21,11 @@ namespace ElveLio
 
         /// <summary>
         /// Existing markers are matched first so numbers inside them are never replaced; a number
-        /// may carry separators and a trailing percent sign.
+        /// may carry separators and a trailing percent sign. A sign right after a digit joins two
+        /// numbers, as in "10-20", and is not part of the second.
         /// </summary>
         private static readonly Regex Numbers = new Regex(
-            @"__OBMEREX_[A-Z]+_[0-9]+__|[-+]?[0-9]+(?:[,.][0-9]+)*(?:[%％])?",
+            @"__OBMEREX_[A-Z]+_[0-9]+__|(?:(?<![0-9])[-+])?[0-9]+(?:[,.][0-9]+)*(?:[%％])?",
             RegexOptions.CultureInvariant);
 
         /// <summary>

@@ -359,6 +359,14 @@ namespace ElveLio
                     if (complete && !string.IsNullOrEmpty(text))
                     {
                         slot.Published = text;
+                        if (remember)
+                        {
+                            if (_confirmed.Count >= 4096)
+                            {
+                                _confirmed.Clear();
+                            }
+                            _confirmed.Add(text);
+                        }
                     }
                     return slot.Published;
                 }
