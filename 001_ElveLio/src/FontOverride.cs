@@ -388,7 +388,7 @@ internal static class FontOverride
 
         object? selected = null;
         object? preferred = null;
-        object? anyner = null;
+        object? anySc = null;
         foreach (object asset in assets)
         {
             if (asset == null)
@@ -411,12 +411,12 @@ internal static class FontOverride
                 }
                 else if (name.IndexOf("SC", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    anyner ??= asset;
+                    anySc ??= asset;
                 }
             }
         }
 
-        selected ??= preferred ?? anyner;
+        selected ??= preferred ?? anySc;
         if (selected == null)
         {
             DumpLoadedFontAssets(assets, log);
@@ -1194,9 +1194,8 @@ internal static class FontOverride
             }
 
             ParameterInfo[] addParameters = addGlyph.GetParameters();
-            // Despite its name, this is the packing heuristic for TryAddGlyphToTexture's third
-            // parameter.
-            object renderModeArg = Enum.Parse(addParameters[2].ParameterType, "BestShortSideFit");
+            // The packing heuristic for TryAddGlyphToTexture's third parameter.
+            object packingMode = Enum.Parse(addParameters[2].ParameterType, "BestShortSideFit");
             if (renderMode is not Enum)
             {
                 renderMode = Enum.Parse(addParameters[5].ParameterType, "SDFAA");
@@ -1206,8 +1205,7 @@ internal static class FontOverride
             Type? fontAssetType = AccessTools.TypeByName("TMPro.TMP_FontAsset");
             IList? glyphIndexList = ReadMember(asset, "m_GlyphIndexList") as IList;
             IList? glyphIndexListNewlyAdded = ReadMember(asset, "m_GlyphIndexListNewlyAdded") as IList;
-            bool multiAtlasEnabled = ReadMember(asset, "isMultiAtlasTexturesEnabled") is true;
-            bool allowMultiAtlas = multiAtlasEnabled;
+            bool allowMultiAtlas = ReadMember(asset, "isMultiAtlasTexturesEnabled") is true;
             int addedCount = 0;
             object? sampleGlyph = null;
             foreach (uint unicode in missing)
@@ -1240,13 +1238,13 @@ internal static class FontOverride
                 // the existing glyph is added.
                 if (glyphLookup.Contains(glyphIndex))
                 {
-                    AddCharacter(charTable, charLookup, characterType, fontAssetType, asset, unicode, glyphLookup[(uint)glyphIndex]);
+                    AddCharacter(charTable, charLookup, characterType, fontAssetType, asset, unicode, glyphLookup[glyphIndex]);
                     addedCount++;
                     continue;
                 }
 
                 // The last slot is the out glyph, which Invoke fills in.
-                object?[] arguments = { glyphIndex, padding, renderModeArg, freeRects, usedRects, renderMode, atlas, null };
+                object?[] arguments = { glyphIndex, padding, packingMode, freeRects, usedRects, renderMode, atlas, null };
                 bool added;
                 try
                 {
@@ -1266,7 +1264,7 @@ internal static class FontOverride
                     // the bake moves on.
                     ApplyTexture(atlas);
                     atlas = nextAtlas;
-                    arguments = new object?[] { glyphIndex, padding, renderModeArg, freeRects, usedRects, renderMode, atlas, null };
+                    arguments = new object?[] { glyphIndex, padding, packingMode, freeRects, usedRects, renderMode, atlas, null };
                     try
                     {
                         added = (bool)addGlyph.Invoke(null, arguments)!;
@@ -1430,8 +1428,8 @@ internal static class FontOverride
                 {
                     // A pixel read that throws, for example on a texture that is not readable,
                     // ends the scan with the highest value found so far.
-                    object? color = ReadMember(getPixel.Invoke(atlas, new object[] { px, py })!, "a");
-                    if (color is float alpha)
+                    object? pixelAlpha = ReadMember(getPixel.Invoke(atlas, new object[] { px, py })!, "a");
+                    if (pixelAlpha is float alpha)
                     {
                         // Scales alpha from 0–1 to the byte range 0–255, so 1.0 gives 255.
                         int scaled = (int)(alpha * 255f);
