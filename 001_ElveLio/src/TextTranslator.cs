@@ -20,7 +20,7 @@ namespace ElveLio
 
         private static readonly ConditionalWeakTable<object, SlotState> Slots = new ConditionalWeakTable<object, SlotState>();
 
-        internal static TextRequestStabilizer Requests = new TextRequestStabilizer(null);
+        internal static TextRequestStabilizer Requests = new TextRequestStabilizer();
 
         /// <summary>
         /// Per-thread nesting depth of the translator's own reads and writes of the text property;
@@ -50,7 +50,7 @@ namespace ElveLio
         {
             get
             {
-                return global::ElveLio.TextTranslator._displayAccessDepth > 0;
+                return _displayAccessDepth > 0;
             }
         }
 
@@ -58,36 +58,22 @@ namespace ElveLio
         /// Null arguments keep the values from an earlier call, so Install can be called again to
         /// re-resolve types without losing the runtime or log.
         /// </summary>
-        public static void Install(global::ElveLio.BridgeRuntime runtime, global::BepInEx.Logging.ManualLogSource log)
+        public static void Install(BridgeRuntime runtime, ManualLogSource log)
         {
-            global::ElveLio.BridgeRuntime bridgeRuntime = runtime;
-            if (bridgeRuntime == null)
-            {
-                bridgeRuntime = global::ElveLio.TextTranslator._runtime;
-            }
-
-            global::ElveLio.TextTranslator._runtime = bridgeRuntime;
-            BepInEx.Logging.ManualLogSource manualLogSource = log;
-            if (manualLogSource == null)
-            {
-                manualLogSource = global::ElveLio.TextTranslator._log;
-            }
-
-            global::ElveLio.TextTranslator._log = manualLogSource;
-            global::ElveLio.TextTranslator.ResolveTypes();
-            global::ElveLio.TextPatcher.Install(global::ElveLio.TextTranslator._runtime, global::ElveLio.TextTranslator._log);
+            _runtime = runtime ?? _runtime;
+            _log = log ?? _log;
+            ResolveTypes();
+            TextPatcher.Install(_runtime, _log);
         }
 
         /// <summary>
         /// Sends a request only for flushed texts that have no dynamic translation.
         /// </summary>
-        internal static void FlushStableRequests(global::ElveLio.BridgeRuntime runtime)
+        internal static void FlushStableRequests(BridgeRuntime runtime)
         {
-            foreach (string text in global::ElveLio.TextTranslator.Requests.Flush())
+            foreach (string text in Requests.Flush())
             {
-                string translation;
-                string key;
-                if (!runtime.TryGetDynamicTranslation(text, out translation, out key))
+                if (!runtime.TryGetDynamicTranslation(text, out _, out _))
                 {
                     runtime.Request(runtime.HashId(text), text);
                 }
@@ -101,18 +87,13 @@ namespace ElveLio
         {
             get
             {
-                global::ElveLio.BridgeRuntime bridgeRuntime = global::ElveLio.TextTranslator._runtime;
-                if (bridgeRuntime == null)
-                {
-                    bridgeRuntime = global::ElveLio.ObmerexPlugin.Runtime;
-                }
-
-                if (bridgeRuntime == null)
+                BridgeRuntime runtime = _runtime ?? ObmerexPlugin.Runtime;
+                if (runtime == null)
                 {
                     return 0;
                 }
 
-                return bridgeRuntime.TranslationRevision;
+                return runtime.TranslationRevision;
             }
         }
 
@@ -122,190 +103,180 @@ namespace ElveLio
         /// </summary>
         internal static void RefreshPending()
         {
-            global::ElveLio.BridgeRuntime bridgeRuntime = global::ElveLio.TextTranslator._runtime;
-            if (bridgeRuntime == null)
-            {
-                bridgeRuntime = global::ElveLio.ObmerexPlugin.Runtime;
-            }
-
-            if (bridgeRuntime == null)
+            BridgeRuntime runtime = _runtime ?? ObmerexPlugin.Runtime;
+            if (runtime == null)
             {
                 return;
             }
 
-            foreach (object key in global::ElveLio.TextTranslator.Requests.PendingTargets())
+            foreach (object target in Requests.PendingTargets())
             {
                 try
                 {
-                    if (global::ElveLio.TextTranslator.IsInputFieldText(key))
+                    if (IsInputFieldText(target))
                     {
-                        global::ElveLio.TextTranslator.Requests.Cancel(key);
+                        Requests.Cancel(target);
                         continue;
                     }
 
-                    PropertyInfo property = key.GetType().GetProperty("text", BindingFlags.Instance | BindingFlags.Public);
+                    PropertyInfo property = target.GetType().GetProperty("text", BindingFlags.Instance | BindingFlags.Public);
                     if (property == null || !property.CanWrite)
                     {
-                        global::ElveLio.TextTranslator.Requests.Cancel(key);
+                        Requests.Cancel(target);
                         continue;
                     }
 
-                    global::ElveLio.TextTranslator.RefreshComponent(bridgeRuntime, key, property);
+                    RefreshComponent(runtime, target, property);
                 }
                 catch (Exception)
                 {
-                    global::ElveLio.TextTranslator.Requests.Cancel(key);
+                    Requests.Cancel(target);
                 }
             }
         }
 
-        private static void RefreshComponent(global::ElveLio.BridgeRuntime runtime, object instance, PropertyInfo property)
+        private static void RefreshComponent(BridgeRuntime runtime, object instance, PropertyInfo property)
         {
             string current;
             // The depth counter marks this read as the translator's own, so GetGameText returns
             // the displayed string instead of mapping it back to the game text.
-            global::ElveLio.TextTranslator._displayAccessDepth++;
+            _displayAccessDepth++;
             try
             {
                 current = property.GetValue(instance, null) as string;
             }
             finally
             {
-                global::ElveLio.TextTranslator._displayAccessDepth--;
+                _displayAccessDepth--;
             }
 
-            string value = global::ElveLio.TextTranslator.Translate(runtime, instance, global::ElveLio.TextTranslator.GetGameText(instance, current));
-            if (!string.Equals(value, current, StringComparison.Ordinal))
+            string translated = Translate(runtime, instance, GetGameText(instance, current));
+            if (!string.Equals(translated, current, StringComparison.Ordinal))
             {
                 // The reveal colour has to be read before the new text is set, because setting the
                 // text rebuilds the mesh and loses the per-vertex colours.
-                object revealColor = global::ElveLio.TextTranslator.CaptureRevealColor(instance, instance.GetType());
+                object revealColor = CaptureRevealColor(instance, instance.GetType());
                 // The write is also wrapped, so a patched setter can tell it comes from here and
                 // does not translate the value a second time.
-                global::ElveLio.TextTranslator._displayAccessDepth++;
+                _displayAccessDepth++;
                 try
                 {
-                    property.SetValue(instance, value, null);
+                    property.SetValue(instance, translated, null);
                 }
                 finally
                 {
-                    global::ElveLio.TextTranslator._displayAccessDepth--;
+                    _displayAccessDepth--;
                 }
 
                 // Restored after the write so the rebuilt mesh takes the captured colour again.
-                global::ElveLio.TextTranslator.RestoreRevealColor(instance, instance.GetType(), revealColor);
+                RestoreRevealColor(instance, instance.GetType(), revealColor);
             }
 
             // Runs even when the text was unchanged, so a pending request that already shows its
             // translation is still marked applied.
-            global::ElveLio.TextTranslator.TranslationWasDisplayed(instance);
+            TranslationWasDisplayed(instance);
         }
 
         internal static void TranslationWasDisplayed(object instance)
         {
-            global::ElveLio.TextTranslator.SlotState state;
-            if (instance != null && global::ElveLio.TextTranslator.Slots.TryGetValue(instance, out state) && state.Translation != null)
+            if (instance != null && Slots.TryGetValue(instance, out SlotState state) && state.Translation != null)
             {
-                global::ElveLio.TextTranslator.Requests.Applied(instance, state.Original);
+                Requests.Applied(instance, state.Original);
             }
         }
 
-        internal static string Translate(global::ElveLio.BridgeRuntime runtime, object instance, string current)
+        internal static string Translate(BridgeRuntime runtime, object instance, string current)
         {
-            global::ElveLio.TextTranslator.SlotState valueOrDefault = global::ElveLio.TextTranslator.Slots.GetValue(instance, (object _) => new global::ElveLio.TextTranslator.SlotState());
+            SlotState state = Slots.GetValue(instance, _ => new SlotState());
             // Null or empty text resets the slot so a stale translation is never shown for a
             // cleared component; Observe still sees it so pending requests are updated.
             if (string.IsNullOrEmpty(current))
             {
-                valueOrDefault.GameText = current;
-                global::ElveLio.TextTranslator.Requests.Observe(instance, current, false, true);
-                valueOrDefault.Original = null;
-                valueOrDefault.Id = null;
-                valueOrDefault.Translation = null;
+                state.GameText = current;
+                Requests.Observe(instance, current);
+                state.Original = null;
+                state.Id = null;
+                state.Translation = null;
                 return current;
             }
 
-            valueOrDefault.GameText = current;
-            string text = global::ElveLio.TextTranslator.NormalizeForLookup(current);
+            state.GameText = current;
+            string normalized = NormalizeForLookup(current);
             // True when lookup stripping removed transparent tags; it is passed to Observe with
             // the lookup hit as the third argument.
-            bool flag = !string.Equals(text, current, StringComparison.Ordinal);
-            string text2;
-            string key;
-            bool flag2 = runtime.TryGetDynamicTranslation(text, out text2, out key);
+            bool fadingText = !string.Equals(normalized, current, StringComparison.Ordinal);
+            bool isKnown = runtime.TryGetDynamicTranslation(normalized, out string knownTranslation, out string knownKey);
             // An ignored hash turns a dynamic hit into a miss, so the text is neither shown
             // translated nor recorded as a hit.
-            if (flag2 && runtime.IsIgnored(runtime.HashId(text)))
+            if (isKnown && runtime.IsIgnored(runtime.HashId(normalized)))
             {
-                flag2 = false;
+                isKnown = false;
             }
 
             // A null result from Observe means the text is not yet stable enough to act on; slot
             // state is cleared and the game text is shown, but font settings still apply.
-            if (global::ElveLio.TextTranslator.Requests.Observe(instance, text, flag | flag2, !flag2) == null)
+            if (Requests.Observe(instance, normalized, fadingText || isKnown, !isKnown) == null)
             {
-                valueOrDefault.Original = null;
-                valueOrDefault.Id = null;
-                valueOrDefault.Translation = null;
-                global::ElveLio.TextTranslator.ApplyFontIfNeeded(runtime, valueOrDefault, instance);
+                state.Original = null;
+                state.Id = null;
+                state.Translation = null;
+                ApplyFontIfNeeded(runtime, state, instance);
                 return current;
             }
 
             // Id and Translation are recomputed only when the lookup text changes; repeated calls
             // with the same text reuse the cached hash.
-            if (!string.Equals(valueOrDefault.Original, text, StringComparison.Ordinal))
+            if (!string.Equals(state.Original, normalized, StringComparison.Ordinal))
             {
-                valueOrDefault.Original = text;
-                valueOrDefault.Id = runtime.HashId(text);
-                valueOrDefault.Translation = null;
+                state.Original = normalized;
+                state.Id = runtime.HashId(normalized);
+                state.Translation = null;
             }
 
-            string translation;
-            bool flag3 = runtime.TryGetTranslation(valueOrDefault.Id, out translation);
+            bool hasTranslation = runtime.TryGetTranslation(state.Id, out string translation);
             // An exact translation for the hash wins; the dynamic translation is used only when
             // there is none.
-            if (!flag3 && flag2)
+            if (!hasTranslation && isKnown)
             {
-                translation = text2;
+                translation = knownTranslation;
             }
 
             // Only a miss on both lookups sends a request; a dynamic hit never asks for a
             // translation.
-            if (!flag3 && !flag2)
+            if (!hasTranslation && !isKnown)
             {
-                valueOrDefault.Translation = null;
-                runtime.Request(valueOrDefault.Id, text);
+                state.Translation = null;
+                runtime.Request(state.Id, normalized);
             }
 
-            if (translation != null && !string.Equals(valueOrDefault.Translation, translation, StringComparison.Ordinal))
+            if (translation != null && !string.Equals(state.Translation, translation, StringComparison.Ordinal))
             {
-                valueOrDefault.Translation = translation;
-                string text3 = key ?? valueOrDefault.Id;
+                state.Translation = translation;
+                string recordedKey = knownKey ?? state.Id;
                 // Hits whose translation equals the shown text are not counted. A keyed dynamic
                 // hit is counted once per slot until the key changes, while hash-keyed hits count
                 // on each new translation.
-                if (!string.Equals(translation, current, StringComparison.Ordinal) && (key == null || valueOrDefault.HitKey != text3))
+                if (!string.Equals(translation, current, StringComparison.Ordinal) && (knownKey == null || state.HitKey != recordedKey))
                 {
-                    runtime.RecordHit(text3, translation);
-                    valueOrDefault.HitKey = text3;
+                    runtime.RecordHit(recordedKey, translation);
+                    state.HitKey = recordedKey;
                 }
             }
 
-            global::ElveLio.TextTranslator.ApplyFontIfNeeded(runtime, valueOrDefault, instance);
+            ApplyFontIfNeeded(runtime, state, instance);
             // Falls back to the incoming text when nothing is known, so the caller can always
             // assign the result.
-            return valueOrDefault.Translation ?? current;
+            return state.Translation ?? current;
         }
 
         internal static string GetGameText(object instance, string displayed)
         {
-            global::ElveLio.TextTranslator.SlotState valueOrDefault;
             // A read made while a display-access scope is open, or a text that no longer equals
             // the stored translation, is returned as is; only a shown translation maps back to the
             // game's own text, so patched getters keep seeing the untranslated string.
-            if (!global::ElveLio.TextTranslator.IsDisplayAccess && instance != null && global::ElveLio.TextTranslator.Slots.TryGetValue(instance, out valueOrDefault) && valueOrDefault.Translation != null && string.Equals(displayed, valueOrDefault.Translation, StringComparison.Ordinal))
+            if (!IsDisplayAccess && instance != null && Slots.TryGetValue(instance, out SlotState state) && state.Translation != null && string.Equals(displayed, state.Translation, StringComparison.Ordinal))
             {
-                return valueOrDefault.GameText ?? displayed;
+                return state.GameText ?? displayed;
             }
 
             return displayed;
@@ -318,7 +289,7 @@ namespace ElveLio
         /// </summary>
         private static string NormalizeForLookup(string text)
         {
-            if (string.IsNullOrEmpty(text) || !global::ElveLio.TextTranslator.HasTransparentColorTag(text))
+            if (string.IsNullOrEmpty(text) || !HasTransparentColorTag(text))
             {
                 return text;
             }
@@ -327,23 +298,23 @@ namespace ElveLio
             int i = 0;
             while (i < text.Length)
             {
-                int num = text.IndexOf('<', i);
-                if (num < 0)
+                int open = text.IndexOf('<', i);
+                if (open < 0)
                 {
                     builder.Append(text, i, text.Length - i);
                     break;
                 }
 
-                builder.Append(text, i, num - i);
-                int num2 = text.IndexOf('>', num + 1);
+                builder.Append(text, i, open - i);
+                int close = text.IndexOf('>', open + 1);
                 // An unclosed '<' is kept literally with the rest of the text.
-                if (num2 < 0)
+                if (close < 0)
                 {
-                    builder.Append(text, num, text.Length - num);
+                    builder.Append(text, open, text.Length - open);
                     break;
                 }
 
-                i = num2 + 1;
+                i = close + 1;
             }
 
             string result = builder.ToString();
@@ -363,42 +334,42 @@ namespace ElveLio
         /// </summary>
         private static bool HasTransparentColorTag(string text)
         {
-            int num = 0;
+            int index = 0;
             while (true)
             {
-                num = text.IndexOf("<color=#", num, StringComparison.OrdinalIgnoreCase);
-                if (num < 0)
+                index = text.IndexOf("<color=#", index, StringComparison.OrdinalIgnoreCase);
+                if (index < 0)
                 {
                     break;
                 }
 
-                int num2 = num + "<color=#".Length;
-                int num3 = text.IndexOf('>', num2);
-                if (num3 < 0)
+                int colorStart = index + "<color=#".Length;
+                int close = text.IndexOf('>', colorStart);
+                if (close < 0)
                 {
                     break;
                 }
 
-                string text2 = text.Substring(num2, num3 - num2);
-                if (text2.Length == 8 && text2.EndsWith("00", StringComparison.OrdinalIgnoreCase))
+                string rgba = text.Substring(colorStart, close - colorStart);
+                if (rgba.Length == 8 && rgba.EndsWith("00", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
 
-                num = num3 + 1;
+                index = close + 1;
             }
 
             return false;
         }
 
-        private static void ApplyFontIfNeeded(global::ElveLio.BridgeRuntime runtime, global::ElveLio.TextTranslator.SlotState state, object instance)
+        private static void ApplyFontIfNeeded(BridgeRuntime runtime, SlotState state, object instance)
         {
             // Spacing and the font are applied once per component; the flags stay set even if the
             // apply call fails.
             if (runtime.FontSpacing != 0 && !state.SpacingApplied)
             {
                 state.SpacingApplied = true;
-                global::ElveLio.FontOverride.ApplySpacing(instance, runtime.FontSpacing, global::ElveLio.TextTranslator._log);
+                FontOverride.ApplySpacing(instance, runtime.FontSpacing, _log);
             }
 
             if (runtime.OverrideFont)
@@ -406,7 +377,7 @@ namespace ElveLio
                 if (!state.FontApplied)
                 {
                     state.FontApplied = true;
-                    global::ElveLio.FontOverride.Apply(instance, runtime.FontFamily, runtime.FontPath, runtime.FontCollectionIndex, global::ElveLio.TextTranslator._log);
+                    FontOverride.Apply(instance, runtime.FontFamily, runtime.FontPath, runtime.FontCollectionIndex, _log);
                 }
 
                 // Glyphs are baked again only when the translation differs from the one already
@@ -414,7 +385,7 @@ namespace ElveLio
                 if (state.Translation != null && !string.Equals(state.BakedTranslation, state.Translation, StringComparison.Ordinal))
                 {
                     state.BakedTranslation = state.Translation;
-                    global::ElveLio.FontOverride.BakeForText(state.Translation, global::ElveLio.TextTranslator._log);
+                    FontOverride.BakeForText(state.Translation, _log);
                 }
             }
         }
@@ -426,109 +397,103 @@ namespace ElveLio
         /// </summary>
         internal static object CaptureRevealColor(object instance, Type type)
         {
-            if (!global::ElveLio.TextTranslator.IsTmp(type))
+            if (!IsTmp(type))
             {
                 return null;
             }
 
             try
             {
-                string baseKey = global::ElveLio.TextTranslator.ColorKey(global::ElveLio.TextTranslator.ReadMember(instance, "color"));
-                object obj = global::ElveLio.TextTranslator.ReadMember(instance, "textInfo");
-                if (!(global::ElveLio.TextTranslator.ReadMember(obj, "meshInfo") is Array array) || !(global::ElveLio.TextTranslator.ReadMember(obj, "characterInfo") is Array array2) || baseKey == null)
+                string baseKey = ColorKey(ReadMember(instance, "color"));
+                object textInfo = ReadMember(instance, "textInfo");
+                if (!(ReadMember(textInfo, "meshInfo") is Array meshInfos) || !(ReadMember(textInfo, "characterInfo") is Array characters) || baseKey == null)
                 {
                     return null;
                 }
 
-                object obj2 = global::ElveLio.TextTranslator.ReadMember(obj, "characterCount");
-                if (!(obj2 is int))
+                if (!(ReadMember(textInfo, "characterCount") is int count))
                 {
                     return null;
                 }
 
-                int num = (int)obj2;
-                Dictionary<string, int> dictionary = new Dictionary<string, int>();
-                Dictionary<string, object> dictionary2 = new Dictionary<string, object>();
+                Dictionary<string, int> counts = new Dictionary<string, int>();
+                Dictionary<string, object> colors = new Dictionary<string, object>();
                 // Bounded by both characterCount and the array length, because the characterInfo
                 // array can be larger than the count of live characters.
-                for (int i = 0; i < num && i < array2.Length; i++)
+                for (int i = 0; i < count && i < characters.Length; i++)
                 {
-                    object value = array2.GetValue(i);
-                    object value2 = global::ElveLio.TextTranslator.ReadMember(value, "materialReferenceIndex");
-                    if (!(value2 is int))
+                    object character = characters.GetValue(i);
+                    if (!(ReadMember(character, "materialReferenceIndex") is int materialIndex))
                     {
                         continue;
                     }
 
-                    int num2 = (int)value2;
-                    value2 = global::ElveLio.TextTranslator.ReadMember(value, "vertexIndex");
-                    if (!(value2 is int))
+                    if (!(ReadMember(character, "vertexIndex") is int vertexIndex))
                     {
                         continue;
                     }
 
-                    int num3 = (int)value2;
-                    if (num2 < 0 || num2 >= array.Length)
+                    if (materialIndex < 0 || materialIndex >= meshInfos.Length)
                     {
                         continue;
                     }
 
-                    if (!(global::ElveLio.TextTranslator.ReadMember(array.GetValue(num2), "colors32") is Array array3) || num3 < 0 || num3 >= array3.Length)
+                    if (!(ReadMember(meshInfos.GetValue(materialIndex), "colors32") is Array colors32) || vertexIndex < 0 || vertexIndex >= colors32.Length)
                     {
                         continue;
                     }
 
-                    object value3 = array3.GetValue(num3);
-                    string text = global::ElveLio.TextTranslator.ColorKey(value3);
-                    if (text == null || text == baseKey)
+                    object color = colors32.GetValue(vertexIndex);
+                    string colorKey = ColorKey(color);
+                    if (colorKey == null || colorKey == baseKey)
                     {
                         continue;
                     }
 
-                    object obj3 = global::ElveLio.TextTranslator.ReadMember(value3, "a");
+                    object alpha = ReadMember(color, "a");
                     // Fully transparent vertices are skipped so characters not yet revealed do not
                     // outvote the reveal colour.
-                    if (obj3 != null && global::ElveLio.TextTranslator.ToColorByte(obj3) == 0)
+                    if (alpha != null && ToColorByte(alpha) == 0)
                     {
                         continue;
                     }
 
-                    dictionary.TryGetValue(text, out var value4);
-                    dictionary[text] = value4 + 1;
+                    counts.TryGetValue(colorKey, out int seen);
+                    counts[colorKey] = seen + 1;
                     // Keeps the last seen colour object for each key so the winner can be returned
                     // as the original colour value.
-                    dictionary2[text] = value3;
+                    colors[colorKey] = color;
                 }
 
-                string key = null;
-                int num4 = 0;
-                foreach (KeyValuePair<string, int> item in dictionary)
+                string bestKey = null;
+                int bestCount = 0;
+                foreach (KeyValuePair<string, int> entry in counts)
                 {
                     // Strict greater-than keeps the first key reached on ties, in dictionary
                     // enumeration order.
-                    if (item.Value > num4)
+                    if (entry.Value > bestCount)
                     {
-                        num4 = item.Value;
-                        key = item.Key;
+                        bestCount = entry.Value;
+                        bestKey = entry.Key;
                     }
                 }
 
-                if (dictionary.Count > 0)
+                if (counts.Count > 0)
                 {
-                    global::ElveLio.TextTranslator.ReportCapture(baseKey, dictionary.Count, key, instance);
+                    ReportCapture(baseKey, counts.Count, bestKey, instance);
                 }
 
-                if (key == null)
+                if (bestKey == null)
                 {
                     return null;
                 }
 
-                return dictionary2[key];
+                return colors[bestKey];
             }
             catch (Exception ex)
             {
                 // Errors are reported with distinct -1 and the exception type in the base field.
-                global::ElveLio.TextTranslator.ReportCapture("error:" + ex.GetType().Name, -1, null, instance);
+                ReportCapture("error:" + ex.GetType().Name, -1, null, instance);
                 return null;
             }
         }
@@ -537,23 +502,19 @@ namespace ElveLio
         {
             // Capped at 40 lines so a text that keeps changing cannot flood the log; restore
             // reports are capped separately at 20.
-            if (global::ElveLio.TextTranslator._revealReports >= 40)
+            if (_revealReports >= 40)
             {
                 return;
             }
 
-            global::ElveLio.TextTranslator._revealReports++;
-            string text = global::ElveLio.TextTranslator.ReadMember(instance, "text") as string;
+            _revealReports++;
+            string text = ReadMember(instance, "text") as string;
             if (text != null && text.Length > 20)
             {
                 text = text.Substring(0, 20);
             }
 
-            BepInEx.Logging.ManualLogSource log = global::ElveLio.TextTranslator._log;
-            if (log != null)
-            {
-                log.LogInfo("ElveLio reveal #" + global::ElveLio.TextTranslator._revealReports + ": base=" + (baseKey ?? "null") + " distinct=" + distinct + " captured=" + (captured ?? "none") + " text=\"" + text + "\"");
-            }
+            _log?.LogInfo("ElveLio reveal #" + _revealReports + ": base=" + (baseKey ?? "null") + " distinct=" + distinct + " captured=" + (captured ?? "none") + " text=\"" + text + "\"");
         }
 
         /// <summary>
@@ -569,7 +530,7 @@ namespace ElveLio
 
             try
             {
-                return global::ElveLio.TextTranslator.ToColorByte(global::ElveLio.TextTranslator.ReadMember(color, "r")) + "," + global::ElveLio.TextTranslator.ToColorByte(global::ElveLio.TextTranslator.ReadMember(color, "g")) + "," + global::ElveLio.TextTranslator.ToColorByte(global::ElveLio.TextTranslator.ReadMember(color, "b")) + "," + global::ElveLio.TextTranslator.ToColorByte(global::ElveLio.TextTranslator.ReadMember(color, "a"));
+                return ToColorByte(ReadMember(color, "r")) + "," + ToColorByte(ReadMember(color, "g")) + "," + ToColorByte(ReadMember(color, "b")) + "," + ToColorByte(ReadMember(color, "a"));
             }
             catch (Exception)
             {
@@ -583,41 +544,37 @@ namespace ElveLio
         /// </summary>
         private static int ToColorByte(object value)
         {
-            object obj = value;
-            if (!(obj is float))
+            if (value is float single)
             {
-                if (!(obj is double))
-                {
-                    if (!(obj is byte))
-                    {
-                        if (!(obj is int num))
-                        {
-                            return 0;
-                        }
-
-                        if (num < 0)
-                        {
-                            return 0;
-                        }
-
-                        if (num > 255)
-                        {
-                            return 255;
-                        }
-
-                        return num;
-                    }
-
-                    byte b = (byte)obj;
-                    return b;
-                }
-
-                double num2 = (double)obj;
-                return (int)Math.Round(Math.Min(1.0, Math.Max(0.0, num2)) * 255.0);
+                return (int)Math.Round(Math.Min(1f, Math.Max(0f, single)) * 255f);
             }
 
-            float num3 = (float)obj;
-            return (int)Math.Round((double)(Math.Min(1f, Math.Max(0f, num3)) * 255f));
+            if (value is double number)
+            {
+                return (int)Math.Round(Math.Min(1.0, Math.Max(0.0, number)) * 255.0);
+            }
+
+            if (value is byte b)
+            {
+                return b;
+            }
+
+            if (!(value is int integer))
+            {
+                return 0;
+            }
+
+            if (integer < 0)
+            {
+                return 0;
+            }
+
+            if (integer > 255)
+            {
+                return 255;
+            }
+
+            return integer;
         }
 
         /// <summary>
@@ -626,7 +583,7 @@ namespace ElveLio
         /// </summary>
         internal static void RestoreRevealColor(object instance, Type type, object revealColor)
         {
-            if (revealColor == null || !global::ElveLio.TextTranslator.IsTmp(type))
+            if (revealColor == null || !IsTmp(type))
             {
                 return;
             }
@@ -636,26 +593,26 @@ namespace ElveLio
                 PropertyInfo property = type.GetProperty("color", BindingFlags.Instance | BindingFlags.Public);
                 if (property == null || !property.CanWrite)
                 {
-                    global::ElveLio.TextTranslator.ReportRestore(-1, "no color property");
+                    ReportRestore(-1, "no color property");
                     return;
                 }
 
-                object obj = global::ElveLio.TextTranslator.ToColor(property.PropertyType, revealColor);
-                if (obj == null)
+                object color = ToColor(property.PropertyType, revealColor);
+                if (color == null)
                 {
-                    global::ElveLio.TextTranslator.ReportRestore(-1, "no color value");
+                    ReportRestore(-1, "no color value");
                     return;
                 }
 
-                property.SetValue(instance, obj, null);
+                property.SetValue(instance, color, null);
                 // Forces a mesh rebuild so the new colour shows at once; skipped when the type has
                 // no parameterless ForceMeshUpdate.
                 type.GetMethod("ForceMeshUpdate", Type.EmptyTypes)?.Invoke(instance, null);
-                global::ElveLio.TextTranslator.ReportRestore(1, null);
+                ReportRestore(1, null);
             }
             catch (Exception ex)
             {
-                global::ElveLio.TextTranslator.ReportRestore(-1, ex.GetType().Name);
+                ReportRestore(-1, ex.GetType().Name);
             }
         }
 
@@ -672,7 +629,7 @@ namespace ElveLio
 
             try
             {
-                return Activator.CreateInstance(colorType, (float)global::ElveLio.TextTranslator.ToColorByte(global::ElveLio.TextTranslator.ReadMember(color32, "r")) / 255f, (float)global::ElveLio.TextTranslator.ToColorByte(global::ElveLio.TextTranslator.ReadMember(color32, "g")) / 255f, (float)global::ElveLio.TextTranslator.ToColorByte(global::ElveLio.TextTranslator.ReadMember(color32, "b")) / 255f, (float)global::ElveLio.TextTranslator.ToColorByte(global::ElveLio.TextTranslator.ReadMember(color32, "a")) / 255f);
+                return Activator.CreateInstance(colorType, ToColorByte(ReadMember(color32, "r")) / 255f, ToColorByte(ReadMember(color32, "g")) / 255f, ToColorByte(ReadMember(color32, "b")) / 255f, ToColorByte(ReadMember(color32, "a")) / 255f);
             }
             catch (Exception)
             {
@@ -682,17 +639,13 @@ namespace ElveLio
 
         private static void ReportRestore(int touched, string error)
         {
-            if (global::ElveLio.TextTranslator._restoreReports >= 20)
+            if (_restoreReports >= 20)
             {
                 return;
             }
 
-            global::ElveLio.TextTranslator._restoreReports++;
-            BepInEx.Logging.ManualLogSource log = global::ElveLio.TextTranslator._log;
-            if (log != null)
-            {
-                log.LogInfo("ElveLio reveal restore #" + global::ElveLio.TextTranslator._restoreReports + ": touched=" + touched + ((error != null) ? (" error=" + error) : ""));
-            }
+            _restoreReports++;
+            _log?.LogInfo("ElveLio reveal restore #" + _restoreReports + ": touched=" + touched + (error != null ? " error=" + error : ""));
         }
 
         /// <summary>
@@ -706,7 +659,7 @@ namespace ElveLio
 
         private static object ReadMember(object instance, string name)
         {
-            if (!global::ElveLio.Reflect.TryRead(instance, name, out var value))
+            if (!Reflect.TryRead(instance, name, out var value))
             {
                 return null;
             }
@@ -720,31 +673,25 @@ namespace ElveLio
         /// </summary>
         private static void ResolveTypes()
         {
-            global::ElveLio.TextTranslator.ResolvedTypes.Clear();
-            string[] targetTypeNames = global::ElveLio.TextTranslator.TargetTypeNames;
-            foreach (string assemblyQualifiedName in targetTypeNames)
+            ResolvedTypes.Clear();
+            foreach (string assemblyQualifiedName in TargetTypeNames)
             {
                 // Type.GetType can fail for assemblies loaded at runtime, so the loaded assemblies
                 // are searched by plain type name.
-                Type type = Type.GetType(assemblyQualifiedName) ?? global::ElveLio.TextTranslator.FindLoadedType(assemblyQualifiedName);
-                if (type != null && !global::ElveLio.TextTranslator.ResolvedTypes.Contains(type))
+                Type type = Type.GetType(assemblyQualifiedName) ?? FindLoadedType(assemblyQualifiedName);
+                if (type != null && !ResolvedTypes.Contains(type))
                 {
-                    global::ElveLio.TextTranslator.ResolvedTypes.Add(type);
+                    ResolvedTypes.Add(type);
                 }
             }
 
-            if (!global::ElveLio.TextTranslator._resolvedReported && global::ElveLio.TextTranslator.ResolvedTypes.Count > 0)
+            if (!_resolvedReported && ResolvedTypes.Count > 0)
             {
-                global::ElveLio.TextTranslator._resolvedReported = true;
-                foreach (Type resolvedType in global::ElveLio.TextTranslator.ResolvedTypes)
+                _resolvedReported = true;
+                foreach (Type resolvedType in ResolvedTypes)
                 {
-                    BepInEx.Logging.ManualLogSource log = global::ElveLio.TextTranslator._log;
-                    if (log != null)
-                    {
-                        log.LogInfo("ElveLio found text component " + resolvedType.FullName);
-                    }
-
-                    global::ElveLio.TextTranslator._runtime?.RecordEvent("patch", "\u627E\u5230\u6587\u672C\u7EC4\u4EF6 " + resolvedType.FullName);
+                    _log?.LogInfo("ElveLio found text component " + resolvedType.FullName);
+                    _runtime?.RecordEvent("patch", "\u627E\u5230\u6587\u672C\u7EC4\u4EF6 " + resolvedType.FullName);
                 }
             }
         }
@@ -753,9 +700,8 @@ namespace ElveLio
         {
             // Only the part before the first comma is used, so the assembly name is ignored and
             // the first loaded assembly with that type wins.
-            string typeName = assemblyQualifiedName.Split(new char[1] { ',' })[0].Trim();
-            Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
-            foreach (Assembly assembly in assemblies)
+            string typeName = assemblyQualifiedName.Split(',')[0].Trim();
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 Type type = assembly.GetType(typeName);
                 if (type != null)
@@ -778,19 +724,19 @@ namespace ElveLio
                 return false;
             }
 
-            if (global::ElveLio.TextTranslator.InputFieldTexts.TryGetValue(instance, out var _))
+            if (InputFieldTexts.TryGetValue(instance, out _))
             {
                 return true;
             }
 
-            if (!global::ElveLio.TextTranslator.BelongsToInputField(instance))
+            if (!BelongsToInputField(instance))
             {
                 return false;
             }
 
             // The instance is stored as its own value only to mark membership; the weak table does
             // not keep it alive.
-            global::ElveLio.TextTranslator.InputFieldTexts.Add(instance, instance);
+            InputFieldTexts.Add(instance, instance);
             return true;
         }
 
@@ -800,32 +746,32 @@ namespace ElveLio
         /// </summary>
         private static bool BelongsToInputField(object instance)
         {
-            Type[] types = global::ElveLio.TextTranslator.ResolveInputFieldTypes();
-            if (Array.TrueForAll(types, (Type type) => type == null))
+            Type[] types = ResolveInputFieldTypes();
+            if (Array.TrueForAll(types, type => type == null))
             {
                 return false;
             }
 
-            global::ElveLio.TextTranslator.HierarchyAccessors hierarchyAccessors = global::ElveLio.TextTranslator.AccessorsFor(instance.GetType());
-            object obj = hierarchyAccessors.Transform?.GetValue(instance, null);
-            while (obj != null)
+            HierarchyAccessors accessors = AccessorsFor(instance.GetType());
+            object transform = accessors.Transform?.GetValue(instance, null);
+            while (transform != null)
             {
-                global::ElveLio.TextTranslator.HierarchyAccessors hierarchyAccessors2 = global::ElveLio.TextTranslator.AccessorsFor(obj.GetType());
+                HierarchyAccessors transformAccessors = AccessorsFor(transform.GetType());
                 foreach (Type type in types)
                 {
-                    if (type != null && global::ElveLio.TextTranslator.FindComponentOn(obj, hierarchyAccessors2, type) != null)
+                    if (type != null && FindComponentOn(transform, transformAccessors, type) != null)
                     {
                         return true;
                     }
                 }
 
-                obj = hierarchyAccessors2.Parent?.GetValue(obj, null);
+                transform = transformAccessors.Parent?.GetValue(transform, null);
             }
 
             return false;
         }
 
-        private static object FindComponentOn(object target, global::ElveLio.TextTranslator.HierarchyAccessors accessors, Type componentType)
+        private static object FindComponentOn(object target, HierarchyAccessors accessors, Type componentType)
         {
             if (accessors.GetComponent == null)
             {
@@ -835,25 +781,25 @@ namespace ElveLio
             // GetComponent may take a System.Type or another type named Type that offers a static
             // From(Type) conversion; the argument is built to match.
             Type parameterType = accessors.GetComponent.GetParameters()[0].ParameterType;
-            object obj;
+            object searchType;
             if (parameterType == typeof(Type))
             {
-                obj = componentType;
+                searchType = componentType;
             }
             else
             {
-                MethodInfo method = parameterType.GetMethod("From", BindingFlags.Static | BindingFlags.Public, null, new Type[1] { typeof(Type) }, null);
-                if (method == null)
+                MethodInfo from = parameterType.GetMethod("From", BindingFlags.Static | BindingFlags.Public, null, new[] { typeof(Type) }, null);
+                if (from == null)
                 {
                     return null;
                 }
 
-                obj = method.Invoke(null, new object[1] { componentType });
+                searchType = from.Invoke(null, new object[] { componentType });
             }
 
             try
             {
-                return accessors.GetComponent.Invoke(target, new object[1] { obj });
+                return accessors.GetComponent.Invoke(target, new[] { searchType });
             }
             catch (Exception)
             {
@@ -861,21 +807,21 @@ namespace ElveLio
             }
         }
 
-        private static global::ElveLio.TextTranslator.HierarchyAccessors AccessorsFor(Type type)
+        private static HierarchyAccessors AccessorsFor(Type type)
         {
-            if (global::ElveLio.TextTranslator.HierarchyAccessorsCache.TryGetValue(type, out var value))
+            if (HierarchyAccessorsCache.TryGetValue(type, out HierarchyAccessors accessors))
             {
-                return value;
+                return accessors;
             }
 
-            value = new global::ElveLio.TextTranslator.HierarchyAccessors
+            accessors = new HierarchyAccessors
             {
                 Transform = type.GetProperty("transform", BindingFlags.Instance | BindingFlags.Public),
                 Parent = type.GetProperty("parent", BindingFlags.Instance | BindingFlags.Public),
-                GetComponent = global::ElveLio.TextTranslator.FindComponentMethod(type)
+                GetComponent = FindComponentMethod(type)
             };
-            global::ElveLio.TextTranslator.HierarchyAccessorsCache[type] = value;
-            return value;
+            HierarchyAccessorsCache[type] = accessors;
+            return accessors;
         }
 
         /// <summary>
@@ -884,16 +830,15 @@ namespace ElveLio
         /// </summary>
         private static MethodInfo FindComponentMethod(Type type)
         {
-            MethodInfo methodInfo = null;
-            MethodInfo[] methods = type.GetMethods(BindingFlags.Instance | BindingFlags.Public);
-            foreach (MethodInfo methodInfo2 in methods)
+            MethodInfo fallback = null;
+            foreach (MethodInfo method in type.GetMethods(BindingFlags.Instance | BindingFlags.Public))
             {
-                if (methodInfo2.Name != "GetComponent")
+                if (method.Name != "GetComponent")
                 {
                     continue;
                 }
 
-                ParameterInfo[] parameters = methodInfo2.GetParameters();
+                ParameterInfo[] parameters = method.GetParameters();
                 if (parameters.Length != 1)
                 {
                     continue;
@@ -901,16 +846,16 @@ namespace ElveLio
 
                 if (parameters[0].ParameterType == typeof(Type))
                 {
-                    return methodInfo2;
+                    return method;
                 }
 
-                if (methodInfo == null && parameters[0].ParameterType.Name == "Type")
+                if (fallback == null && parameters[0].ParameterType.Name == "Type")
                 {
-                    methodInfo = methodInfo2;
+                    fallback = method;
                 }
             }
 
-            return methodInfo;
+            return fallback;
         }
 
         /// <summary>
@@ -919,16 +864,15 @@ namespace ElveLio
         /// </summary>
         private static Type[] ResolveInputFieldTypes()
         {
-            string[] inputFieldTypeNames = global::ElveLio.TextTranslator.InputFieldTypeNames;
-            for (int i = 0; i < inputFieldTypeNames.Length; i++)
+            for (int i = 0; i < InputFieldTypeNames.Length; i++)
             {
-                if (global::ElveLio.TextTranslator._inputFieldTypes[i] == null)
+                if (_inputFieldTypes[i] == null)
                 {
-                    global::ElveLio.TextTranslator._inputFieldTypes[i] = global::ElveLio.TextTranslator.FindLoadedType(inputFieldTypeNames[i]);
+                    _inputFieldTypes[i] = FindLoadedType(InputFieldTypeNames[i]);
                 }
             }
 
-            return global::ElveLio.TextTranslator._inputFieldTypes;
+            return _inputFieldTypes;
         }
 
         private sealed class HierarchyAccessors
