@@ -24,8 +24,8 @@ namespace ElveLio
             _installing = true;
             try
             {
-                var itemType = AccessTools.TypeByName("UnityEngine.Canvas");
-                var add = itemType?.GetMethod("add_willRenderCanvases", BindingFlags.Public | BindingFlags.Static);
+                var canvasType = AccessTools.TypeByName("UnityEngine.Canvas");
+                var add = canvasType?.GetMethod("add_willRenderCanvases", BindingFlags.Public | BindingFlags.Static);
                 if (add == null)
                     return;
                 // On IL2CPP the event parameter is an interop delegate type, not a managed

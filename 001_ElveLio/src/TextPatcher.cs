@@ -37,7 +37,7 @@ namespace ElveLio
 
         private static void PatchPending()
         {
-            var harmony = new Harmony("net.obmerex.unity.translate");
+            var harmony = new Harmony(ObmerexPlugin.PluginGuid);
             TextMainThread.Install(_log);
             // Types that were found and patched are skipped; types not yet loaded are retried on
             // later assembly loads.

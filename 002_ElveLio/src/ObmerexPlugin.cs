@@ -16,7 +16,7 @@ namespace ElveLio
         public const string PluginVersion = "1.0.0";
 
         internal static BridgeRuntime Runtime;
-        private const int HeartbeatLogInterval = 300;
+        internal const int HeartbeatLogInterval = 300;
 
         private int _updateCount;
 

@@ -60,7 +60,7 @@ namespace ElveLio
                 : UnhookedPollIntervalSeconds);
             _ticks++;
             if (_ticks == 1 || _ticks == 2 || _ticks == 10 ||
-                _ticks % 300 == 0)
+                _ticks % ObmerexPlugin.HeartbeatLogInterval == 0)
             {
                 _log?.LogInfo(
                     "ElveLio poll driver tick #" + _ticks);

@@ -49,8 +49,7 @@ namespace ElveLio
 
         private static void PatchPending()
         {
-            // The same Harmony id as the plugin GUID.
-            var harmony = new Harmony("net.obmerex.unity.translate");
+            var harmony = new Harmony(ObmerexPlugin.PluginGuid);
             TextMainThread.Install(_log);
             foreach (var typeName in TargetTypes)
             {
@@ -408,8 +407,8 @@ namespace ElveLio
                     // The quiet time drops from 750 to 250 ms once at least three growth steps are
                     // known.
                     int quietMilliseconds = slot.GrowthCount >= 3
-                        ? TextRequestStabilizer.InitialQuietMilliseconds
-                        : TextRequestStabilizer.UnknownTypingQuietMilliseconds;
+                        ? InitialQuietMilliseconds
+                        : UnknownTypingQuietMilliseconds;
                     // Waits three times the longest recent growth step, capped at 2500 ms; steps
                     // of 40 ms give max(250, 120) = 250, steps of 400 ms give 1200.
                     slot.Delay = System.Math.Max(
@@ -426,8 +425,8 @@ namespace ElveLio
                     // wait longer.
                     slot.Delay = text != null &&
                         text.Length <= 3
-                        ? TextRequestStabilizer.UnknownTypingQuietMilliseconds
-                        : TextRequestStabilizer.InitialQuietMilliseconds;
+                        ? UnknownTypingQuietMilliseconds
+                        : InitialQuietMilliseconds;
                 }
                 slot.Text = text;
                 slot.ChangedAt = now;
@@ -467,10 +466,10 @@ namespace ElveLio
         {
             lock (_gate)
             {
-                var reset = new List<string>();
+                var ready = new List<string>();
                 while (_departed.Count > 0)
                 {
-                    reset.Add(_departed.Dequeue());
+                    ready.Add(_departed.Dequeue());
                 }
                 var expired = new List<Observation>();
                 long now = _clock();
@@ -486,7 +485,7 @@ namespace ElveLio
                         now - slot.ChangedAt >= slot.Delay)
                     {
                         slot.Published = slot.Text;
-                        reset.Add(slot.Text);
+                        ready.Add(slot.Text);
                         if (_confirmed.Count >= 4096)
                         {
                             _confirmed.Clear();
@@ -498,7 +497,7 @@ namespace ElveLio
                 {
                     _pending.Remove(slot);
                 }
-                return reset;
+                return ready;
             }
         }
 

@@ -54,7 +54,7 @@ namespace ElveLio
         private static int _displayAccessDepth;
 
         internal static TextRequestStabilizer Requests =
-            new TextRequestStabilizer(null);
+            new TextRequestStabilizer();
 
         internal static bool IsDisplayAccess => _displayAccessDepth > 0;
 
@@ -155,7 +155,7 @@ namespace ElveLio
 
         private static void RecordPoll(BridgeRuntime runtime, string message)
         {
-            _log?.LogInfo(("ElveLio " + message));
+            _log?.LogInfo("ElveLio " + message);
             runtime.RecordEvent("poll", message);
         }
 
@@ -853,18 +853,18 @@ namespace ElveLio
             }
             else
             {
-                var fromType = parameterType.GetMethod(
+                var from = parameterType.GetMethod(
                     "From",
                     BindingFlags.Public | BindingFlags.Static,
                     null,
                     new[] { typeof(Type) },
                     null);
-                if (fromType == null)
+                if (from == null)
                 {
                     return null;
                 }
 
-                searchType = fromType.Invoke(null, new object[] { componentType });
+                searchType = from.Invoke(null, new object[] { componentType });
             }
 
             try
