@@ -44,7 +44,7 @@ namespace ElveLio
         private static bool _resolvedReported;
         private static int _revealReports;
         private static int _restoreReports;
-        private static readonly Type[] _inputFieldTypes = new Type[InputFieldTypeNames.Length];
+        private static readonly Type[] InputFieldTypes = new Type[InputFieldTypeNames.Length];
 
         internal static bool IsDisplayAccess
         {
@@ -866,13 +866,13 @@ namespace ElveLio
         {
             for (int i = 0; i < InputFieldTypeNames.Length; i++)
             {
-                if (_inputFieldTypes[i] == null)
+                if (InputFieldTypes[i] == null)
                 {
-                    _inputFieldTypes[i] = FindLoadedType(InputFieldTypeNames[i]);
+                    InputFieldTypes[i] = FindLoadedType(InputFieldTypeNames[i]);
                 }
             }
 
-            return _inputFieldTypes;
+            return InputFieldTypes;
         }
 
         private sealed class HierarchyAccessors

@@ -778,7 +778,7 @@ namespace ElveLio
             return null;
         }
 
-        private static readonly Type[] _inputFieldTypes = new Type[InputFieldTypeNames.Length];
+        private static readonly Type[] InputFieldTypes = new Type[InputFieldTypeNames.Length];
 
         // 从文本组件向上爬祖先，看任一层是否挂着 InputField（UGUI 与 TMP 两种）。
         internal static bool IsInputFieldText(object instance)
@@ -959,13 +959,13 @@ namespace ElveLio
             {
                 // FindLoadedType is used here, so a field type stays unresolved until an
                 // assembly defining it is loaded; each call retries those still missing.
-                if (_inputFieldTypes[i] == null)
+                if (InputFieldTypes[i] == null)
                 {
-                    _inputFieldTypes[i] = FindLoadedType(InputFieldTypeNames[i]);
+                    InputFieldTypes[i] = FindLoadedType(InputFieldTypeNames[i]);
                 }
             }
 
-            return _inputFieldTypes;
+            return InputFieldTypes;
         }
 
         // FindObjectsOfType 失败时退回 Resources.FindObjectsOfTypeAll。
