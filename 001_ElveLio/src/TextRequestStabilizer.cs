@@ -75,7 +75,7 @@ namespace ElveLio
                     long observed = 0;
                     foreach (var interval in observation.GrowthIntervals) observed = Math.Max(observed, interval);
                     int quiet = observation.GrowthCount >= 3 ? InitialQuietMilliseconds : UnknownTypingQuietMilliseconds;
-                    observation.Delay = Math.Max(quiet, Math.Min((long)2500, observed * 3));
+                    observation.Delay = Math.Max(quiet, Math.Min(2500, observed * 3));
                 }
                 else
                 {
